@@ -26,9 +26,7 @@ public class GTCmdArgHandler {
                 var c = a.Trim().TrimStart(spaces);
 
                 if(c.Contains("=")) {
-                    // Only the first two parts are kept, so a value that has a second '=' is cut
-                    // short.
-                    var nv = c.Split(splitter);
+                    var nv = c.Split(splitter, 2);
                     _args[nv[0].Trim()] = nv[1].Trim();
                     continue;
                 }
