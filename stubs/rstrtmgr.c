@@ -193,7 +193,7 @@ int RmGetList(uint32_t dwSessionHandle, uint32_t *pnProcInfoNeeded, uint32_t *pn
     *pnProcInfoNeeded = count;
     *lpdwRebootReasons = 0;
     int result = ERROR_SUCCESS;
-    if(count > *pnProcInfo || (count > 0 && !rgAffectedApps)) {
+    if(count > *pnProcInfo) {
         result = ERROR_MORE_DATA;
     } else {
         for(uint32_t i = 0; i < count; i++) {
