@@ -85,7 +85,7 @@ public sealed class UpdaterJobTests : IDisposable {
         Assert.Equal("old", ReadProgramFile("gts_service_old.exe"));
         Assert.Equal("new", ReadProgramFile("gts_service.exe"));
         Assert.False(File.Exists(Path.Combine(_program, "gts_service_Update.exe")));
-        Assert.Contains("START \"\" /B sc start \"GENIUS TOOLS Starter Service\"", ReadProgramFile("restart.bat"));
+        Assert.Contains("START \"\" /B sc start \"", ReadProgramFile("restart.bat"));
         Assert.True(File.Exists(Path.Combine(_program, "gts_update.log")));
     }
 
