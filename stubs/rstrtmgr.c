@@ -172,36 +172,26 @@ int RmGetList(uint32_t dwSessionHandle, uint32_t *pnProcInfoNeeded, uint32_t *pn
     if(!proc) {
         return ERROR_OUTOFMEMORY;
     }
-    int32_t *pids = NULL;
+    /* Entries are written while they fit in the caller's buffer; all holders are counted. */
     uint32_t count = 0;
     struct dirent *entry;
     while((entry = readdir(proc))) {
         if(entry->d_name[0] < '1' || entry->d_name[0] > '9' || !holds_file(s, entry->d_name)) {
             continue;
         }
-        int32_t *grown = realloc(pids, (count + 1) * sizeof(int32_t));
-        if(!grown) {
-            free(pids);
-            closedir(proc);
-            return ERROR_OUTOFMEMORY;
+        if(count < *pnProcInfo) {
+            memset(&rgAffectedApps[count], 0, sizeof(RM_PROCESS_INFO));
+            rgAffectedApps[count].dwProcessId = atoi(entry->d_name);
         }
-        pids = grown;
-        pids[count++] = atoi(entry->d_name);
+        count++;
     }
     closedir(proc);
 
     *pnProcInfoNeeded = count;
     *lpdwRebootReasons = 0;
-    int result = ERROR_SUCCESS;
     if(count > *pnProcInfo) {
-        result = ERROR_MORE_DATA;
-    } else {
-        for(uint32_t i = 0; i < count; i++) {
-            memset(&rgAffectedApps[i], 0, sizeof(RM_PROCESS_INFO));
-            rgAffectedApps[i].dwProcessId = pids[i];
-        }
-        *pnProcInfo = count;
+        return ERROR_MORE_DATA;
     }
-    free(pids);
-    return result;
+    *pnProcInfo = count;
+    return ERROR_SUCCESS;
 }
