@@ -26,6 +26,7 @@ public static class GTFileLockUtil {
         public readonly System.Runtime.InteropServices.ComTypes.FILETIME ProcessStartTime;
     }
 
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct RM_PROCESS_INFO {
         public readonly RM_UNIQUE_PROCESS Process;
 

@@ -76,8 +76,8 @@ public class GTServiceUpdater : GTAbstractUpdater {
                     File.Delete(gtsExeDeprecated);
                 }
 
-                // Rename failures are swallowed; the following Move then fails if the old file is
-                // still there, and EnsureUpdate retries.
+                // Rename failures are swallowed; if the old file is still locked, the following
+                // Delete or Move fails too, and EnsureUpdate retries.
                 File.Move(gtsExe, gtsExeDeprecated);
             } catch { }
         }
@@ -86,8 +86,10 @@ public class GTServiceUpdater : GTAbstractUpdater {
         var renamedGTS = gtsUpdateExe.Replace("gts_service_Update.exe", "gts_service.exe");
         // File.Delete does nothing when the file is absent, so a missing old executable does not
         // block the move.
-        File.Delete(renamedGTS);
-        File.Move(gtsUpdateExe, renamedGTS);
+        try {
+            File.Delete(renamedGTS);
+            File.Move(gtsUpdateExe, renamedGTS);
+        } catch { }
     }
 
     public void Do() {
@@ -140,9 +142,11 @@ public class GTServiceUpdater : GTAbstractUpdater {
         }
 
         Logger.Info("Stop GENIUS TOOLS Starter Service before restart.");
-        // Only sends the stop request and waits one second; the service may still be stopping when
+        // Sends the stop request and waits up to 60 s more for the service to stop before
         // restart.bat runs.
         serviceController.Stop();
-        Thread.Sleep(1000);
+        try {
+            serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
+        } catch(System.ServiceProcess.TimeoutException) { }
     }
 }

@@ -77,8 +77,10 @@ public class GTUpdater : GTAbstractUpdater {
         var renamedGTS = gtsUpdateExe.Replace("GTS_Update.exe", "GTS.exe");
         // The deleted target is derived from the update path and can be the just-renamed old
         // file's former place, which is empty by now.
-        File.Delete(renamedGTS);
-        File.Move(gtsUpdateExe, renamedGTS);
+        try {
+            File.Delete(renamedGTS);
+            File.Move(gtsUpdateExe, renamedGTS);
+        } catch { }
     }
 
     public void Do() {

@@ -53,7 +53,8 @@ public class GTCmdArgHandler {
             // gts:restartDelay is the only key left out, so the restarted program does not get it
             // again.
             foreach(var z in _args.Where(x => x.Key != null && !x.Key.Equals("gts:restartDelay"))) {
-                s.Append("-").Append(z.Key).Append("=").Append(z.Value).Append(" ");
+                // A value holding a space is quoted, so it comes back as one argument.
+                s.Append("-").Append(z.Key).Append("=").Append(z.Value.Contains(' ') ? "\"" + z.Value + "\"" : z.Value).Append(" ");
             }
         } catch { }
 

@@ -3,8 +3,8 @@
  * rstrtmgr.dll.so. It holds only the four functions GTFileLockUtil calls. RmGetList does the real
  * work: it lists the processes that hold a registered file, i.e. one of whose open descriptors or
  * whose executable is that file (same device and inode), read from /proc.
- * Entries follow GTFileLockUtil's structs as .NET marshals them off Windows (1-byte ByValTStr
- * chars, 348 bytes an entry); only the process id is filled.
+ * Entries follow the native layout (UTF-16 names, 668 bytes an entry); only the process id is
+ * filled.
  */
 #include <dirent.h>
 #include <stdint.h>
@@ -22,8 +22,8 @@
 typedef struct {
     int32_t dwProcessId;
     uint32_t ProcessStartTime[2];
-    char strAppName[256];
-    char strServiceShortName[64];
+    uint16_t strAppName[256];
+    uint16_t strServiceShortName[64];
     int32_t ApplicationType;
     uint32_t AppStatus;
     uint32_t TSSessionId;

@@ -13,7 +13,7 @@ public sealed class UpdaterJobTests : IDisposable {
     private readonly string _root = Directory.CreateTempSubdirectory("gtsupdater-").FullName;
     private readonly string _program;
     private readonly string _home;
-    private Process _holder;
+    private readonly List<Process> _holders = [];
 
     public UpdaterJobTests() {
         _program = Directory.CreateDirectory(Path.Combine(_root, "program")).FullName;
@@ -24,11 +24,14 @@ public sealed class UpdaterJobTests : IDisposable {
     }
 
     public void Dispose() {
-        if(_holder is {HasExited: false}) {
-            _holder.Kill();
+        foreach(var holder in _holders) {
+            if(!holder.HasExited) {
+                holder.Kill();
+            }
+
+            holder.Dispose();
         }
 
-        _holder?.Dispose();
         Directory.Delete(_root, true);
     }
 
@@ -38,14 +41,17 @@ public sealed class UpdaterJobTests : IDisposable {
         var update = Path.Combine(_program, "GTS_Update.exe");
         File.WriteAllText(update, ArgsWriter);
         File.SetUnixFileMode(update, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        _holder = Process.Start(new ProcessStartInfo("sh", ["-c", "exec 3<GTS.exe; echo ready; exec sleep 300"]) {
-                                    WorkingDirectory = _program, RedirectStandardOutput = true
-                                });
-        Assert.Equal("ready", _holder.StandardOutput.ReadLine());
+        for(var i = 0; i < 2; i++) {
+            var holder = Process.Start(new ProcessStartInfo("sh", ["-c", "exec 3<GTS.exe; echo ready; exec sleep 300"]) {
+                                           WorkingDirectory = _program, RedirectStandardOutput = true
+                                       })!;
+            _holders.Add(holder);
+            Assert.Equal("ready", holder.StandardOutput.ReadLine());
+        }
 
-        Assert.Equal(0, RunUpdater("-user=me", "/lang de", "flag", "-gts:restartDelay=5"));
+        Assert.Equal(0, RunUpdater("-user=me", "/lang de", "flag", "-dir=/my dir", "-gts:restartDelay=5"));
 
-        Assert.True(_holder.WaitForExit(10000));
+        Assert.All(_holders, holder => Assert.True(holder.WaitForExit(10000)));
         Assert.Equal("old", ReadProgramFile("GTS_old.exe"));
         Assert.Equal(ArgsWriter, ReadProgramFile("GTS.exe"));
         Assert.False(File.Exists(Path.Combine(_program, "GTS_Update.exe")));
@@ -54,7 +60,7 @@ public sealed class UpdaterJobTests : IDisposable {
             Thread.Sleep(100);
         }
 
-        Assert.Equal(["-user=me", "-lang=de", "-flag=flag"], File.ReadAllLines(passedArgs));
+        Assert.Equal(["-user=me", "-lang=de", "-flag=flag", "-dir=/my dir"], File.ReadAllLines(passedArgs));
         Assert.True(File.Exists(Path.Combine(_home, "gts_update.log")));
     }
 
