@@ -34,9 +34,11 @@ public abstract class GTAbstractUpdater {
             EnsureFileIsNotLocked(gtsExe);
         }
 
-        Update(gtsExe, gtsUpdateExe);
-        // Update may leave the files unchanged without throwing, so success is judged from the
-        // file system afterwards.
+        try {
+            Update(gtsExe, gtsUpdateExe);
+        } catch { }
+        // Update may fail, for instance on a still locked file, or leave the files unchanged, so
+        // success is judged from the file system afterwards.
         return EnsureUpdate(gtsExe, gtsUpdateExe, retries);
     }
 

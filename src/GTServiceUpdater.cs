@@ -86,10 +86,8 @@ public class GTServiceUpdater : GTAbstractUpdater {
         var renamedGTS = gtsUpdateExe.Replace("gts_service_Update.exe", "gts_service.exe");
         // File.Delete does nothing when the file is absent, so a missing old executable does not
         // block the move.
-        try {
-            File.Delete(renamedGTS);
-            File.Move(gtsUpdateExe, renamedGTS);
-        } catch { }
+        File.Delete(renamedGTS);
+        File.Move(gtsUpdateExe, renamedGTS);
     }
 
     public void Do() {

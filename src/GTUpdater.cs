@@ -77,10 +77,8 @@ public class GTUpdater : GTAbstractUpdater {
         var renamedGTS = gtsUpdateExe.Replace("GTS_Update.exe", "GTS.exe");
         // The deleted target is derived from the update path and can be the just-renamed old
         // file's former place, which is empty by now.
-        try {
-            File.Delete(renamedGTS);
-            File.Move(gtsUpdateExe, renamedGTS);
-        } catch { }
+        File.Delete(renamedGTS);
+        File.Move(gtsUpdateExe, renamedGTS);
     }
 
     public void Do() {
