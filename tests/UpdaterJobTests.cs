@@ -36,7 +36,7 @@ public sealed class UpdaterJobTests : IDisposable {
     }
 
     [Fact]
-    public void DesktopUpdateKillsHolderSwapsFileAndRestartsWithArguments() {
+    public void DesktopUpdateKillsHoldersSwapsFileAndRestartsWithArguments() {
         File.WriteAllText(Path.Combine(_program, "GTS.exe"), "old");
         var update = Path.Combine(_program, "GTS_Update.exe");
         File.WriteAllText(update, ArgsWriter);
