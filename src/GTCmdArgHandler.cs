@@ -12,18 +12,17 @@ namespace GTSUpdater;
 public class GTCmdArgHandler {
     private static readonly Logger Logger = LogManager.GetLogger(typeof(GTCmdArgHandler).ToString());
     private string[] _originalArgs;
-    private string[] OriginalArgs { set => _originalArgs = value; }
 
     private readonly Dictionary<string, string> _args = new();
 
     public GTCmdArgHandler(IReadOnlyList<string> args) {
-        OriginalArgs = args.ToArray();
+        _originalArgs = args.ToArray();
         Logger.Info("Started with arguments {0}", string.Join(" ", args));
-        var spaces = new[] {'/', '-'};
+        var prefixes = new[] {'/', '-'};
         var splitter = new[] {'='};
         foreach(var a in args) {
             try {
-                var c = a.Trim().TrimStart(spaces);
+                var c = a.Trim().TrimStart(prefixes);
 
                 if(c.Contains("=")) {
                     var nv = c.Split(splitter, 2);
@@ -52,9 +51,9 @@ public class GTCmdArgHandler {
         try {
             // gts:restartDelay is the only key left out, so the restarted program does not get it
             // again.
-            foreach(var z in _args.Where(x => x.Key != null && !x.Key.Equals("gts:restartDelay"))) {
+            foreach(var arg in _args.Where(x => x.Key != null && !x.Key.Equals("gts:restartDelay"))) {
                 // A value holding a space is quoted, so it comes back as one argument.
-                s.Append("-").Append(z.Key).Append("=").Append(z.Value.Contains(' ') ? "\"" + z.Value + "\"" : z.Value).Append(" ");
+                s.Append("-").Append(arg.Key).Append("=").Append(arg.Value.Contains(' ') ? "\"" + arg.Value + "\"" : arg.Value).Append(" ");
             }
         } catch { }
 
