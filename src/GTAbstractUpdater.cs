@@ -84,7 +84,7 @@ public abstract class GTAbstractUpdater {
                 } catch { }
             }
         } catch {
-            foreach(var pid in GetPidForCurrentExecutable().ToList()) {
+            foreach(var pid in GetPidForCurrentExecutable()) {
                 Logger.Info("Killing ProcessId {0}", pid);
                 try {
                     Process.GetProcessById(int.Parse(pid)).Kill();
@@ -95,15 +95,14 @@ public abstract class GTAbstractUpdater {
 
     private IEnumerable<string> GetPidForCurrentExecutable() {
         var res = new List<string>();
-        foreach(var o in new ManagementClass("Win32_Process").GetInstances()) {
+        foreach(var process in new ManagementClass("Win32_Process").GetInstances()) {
             try {
-                var mo = (ManagementObject) o;
-                if(!mo["Name"].Equals(_gtsExe)) {
+                if(!process["Name"].Equals(_gtsExe)) {
                     continue;
                 }
 
-                var pid = mo["ProcessId"].ToString();
-                var path = mo["CommandLine"].ToString().Trim('"');
+                var pid = process["ProcessId"].ToString();
+                var path = process["CommandLine"].ToString().Trim('"');
                 // Matches the base or current directory anywhere in the command line; a missing
                 // CommandLine throws here and that process is skipped.
                 if((path?.Contains(AppDomain.CurrentDomain.BaseDirectory) ?? false) ||
