@@ -45,13 +45,13 @@ public class GTServiceUpdater : GTAbstractUpdater {
     protected override void Start(string exe) {
         // The batch file goes next to the running executable, or the base directory if the module
         // path is unknown; exe is never used here.
-        var restartExe = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule?.FileName)
+        var restartBat = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule?.FileName)
                                    ?? Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) ??
                                       throw new InvalidOperationException(),
                                       "restart.bat");
 
-        Logger.Info("Writing restart command {0}", restartExe);
-        using(var writer = new StreamWriter(File.Create(restartExe))) {
+        Logger.Info("Writing restart command {0}", restartBat);
+        using(var writer = new StreamWriter(File.Create(restartBat))) {
             writer.WriteLine("@ECHO OFF");
             writer.WriteLine("START \"\" /B {0} ", "sc start \"GENIUS TOOLS Starter Service\" ");
         }
@@ -60,7 +60,7 @@ public class GTServiceUpdater : GTAbstractUpdater {
         CheckForRunningProcess();
 
         Logger.Info("Start restart.bat");
-        Process.Start(new ProcessStartInfo(restartExe) {
+        Process.Start(new ProcessStartInfo(restartBat) {
                           CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Directory.GetCurrentDirectory()
                       });
     }
@@ -91,9 +91,9 @@ public class GTServiceUpdater : GTAbstractUpdater {
     }
 
     public void Do() {
-        var gtsExists = SearchExecutable();
-        Logger.Info(string.IsNullOrEmpty(gtsExists) ? "No gts_service.exe found in {0}" : "Found gts_service.exe in {0}",
-                    gtsExists);
+        var gtsExe = SearchExecutable();
+        Logger.Info(string.IsNullOrEmpty(gtsExe) ? "No gts_service.exe found in {0}" : "Found gts_service.exe in {0}",
+                    gtsExe);
 
         var gtsNewExe = SearchNewExecutable();
         if(string.IsNullOrEmpty(gtsNewExe)) {
@@ -105,16 +105,16 @@ public class GTServiceUpdater : GTAbstractUpdater {
 
         Logger.Info("Found gts_service_Update.exe in {0}", gtsNewExe);
 
-        gtsExists = DoUpdate(gtsExists, gtsNewExe, 0);
+        gtsExe = DoUpdate(gtsExe, gtsNewExe, 0);
 
-        if(string.IsNullOrEmpty(gtsExists)) {
+        if(string.IsNullOrEmpty(gtsExe)) {
             Logger.Error("Something went wrong. There is no gts_service.exe or still a gts_service_Update.exe");
             Logger.Error("Terminating update process.");
             Logger.Error("Please restart GENIUS TOOLS Starter Service manually.");
             return;
         }
 
-        Start(gtsExists);
+        Start(gtsExe);
     }
 
     private void CheckForRunningProcess() {

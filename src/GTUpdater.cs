@@ -82,8 +82,8 @@ public class GTUpdater : GTAbstractUpdater {
     }
 
     public void Do() {
-        var gtsExists = SearchExecutable();
-        Logger.Info(string.IsNullOrEmpty(gtsExists) ? "No gts.exe found in {0}" : "Found gts.exe in {0}", gtsExists);
+        var gtsExe = SearchExecutable();
+        Logger.Info(string.IsNullOrEmpty(gtsExe) ? "No gts.exe found in {0}" : "Found gts.exe in {0}", gtsExe);
 
         var gtsNewExe = SearchNewExecutable();
         if(string.IsNullOrEmpty(gtsNewExe)) {
@@ -97,15 +97,15 @@ public class GTUpdater : GTAbstractUpdater {
 
         Logger.Info("Found gts_Update.exe in {0}", gtsNewExe);
 
-        gtsExists = DoUpdate(gtsExists, gtsNewExe, 0);
+        gtsExe = DoUpdate(gtsExe, gtsNewExe, 0);
 
-        if(string.IsNullOrEmpty(gtsExists)) {
+        if(string.IsNullOrEmpty(gtsExe)) {
             Logger.Error("Something went wrong. There is no gts.exe or still a gts_Update.exe");
             Logger.Error("Terminating update process.");
             Logger.Error("Please restart GENIUS TOOLS Starter manually.");
             return;
         }
 
-        Start(gtsExists);
+        Start(gtsExe);
     }
 }
