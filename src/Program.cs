@@ -23,7 +23,7 @@ public static class Program {
     /// Each start archives the previous log and keeps two archives; a 64 KB buffer is used for
     /// writes.
     /// </summary>
-    private static FileTarget CreateAsyncLogger(string file, string name) =>
+    private static FileTarget CreateFileTarget(string file, string name) =>
         new(name + "FileLogger") {
             FileName = file,
             MaxArchiveFiles = 2,
@@ -34,10 +34,10 @@ public static class Program {
             DeleteOldFileOnStartup = true
         };
 
-    private static void InitLogger(bool loginUserHome) {
+    private static void InitLogger(bool logInUserHome) {
         // The desktop update logs into the user profile; the service update logs next to the
         // executable, whose user may have no usable profile.
-        var logFile = loginUserHome
+        var logFile = logInUserHome
                           ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                                            "gts_update.log")
                           : Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? "",
@@ -47,8 +47,8 @@ public static class Program {
         config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, new ColoredConsoleTarget("logconsole"));
         // File rules only match loggers named GTSUpdater.* or GTServiceUpdater.*; the console rule
         // takes every logger.
-        config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, CreateAsyncLogger(logFile, "Program"), "GTSUpdater.*");
-        config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, CreateAsyncLogger(logFile, "Program"), "GTServiceUpdater.*");
+        config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, CreateFileTarget(logFile, "Program"), "GTSUpdater.*");
+        config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, CreateFileTarget(logFile, "Program"), "GTServiceUpdater.*");
 
         NLog.LogManager.Configuration = config;
     }
