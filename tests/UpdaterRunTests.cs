@@ -7,7 +7,7 @@ namespace GTSUpdater.Tests;
 /// Runs the built GTSUpdater executable from a copy of the program in a temporary folder that also
 /// holds the files it updates, with HOME pointed into that folder.
 /// </summary>
-public sealed class UpdaterJobTests : IDisposable {
+public sealed class UpdaterRunTests : IDisposable {
     private const string ArgsWriter = "#!/bin/sh\nprintf '%s\\n' \"$@\" > args.tmp && mv args.tmp args.txt\n";
 
     private readonly string _root = Directory.CreateTempSubdirectory("gtsupdater-").FullName;
@@ -15,7 +15,7 @@ public sealed class UpdaterJobTests : IDisposable {
     private readonly string _home;
     private readonly List<Process> _holders = [];
 
-    public UpdaterJobTests() {
+    public UpdaterRunTests() {
         _program = Directory.CreateDirectory(Path.Combine(_root, "program")).FullName;
         _home = Directory.CreateDirectory(Path.Combine(_root, "home")).FullName;
         foreach(var file in Directory.GetFiles(AppContext.BaseDirectory)) {
